@@ -252,7 +252,7 @@ namespace Bully
                 // The running block offset becomes the next entry's first .dir field.
                 dirOffset += differ;
 
-                binDir.Write(Encoding.Default.GetBytes(Path.GetFileNameWithoutExtension(filesText[fileWrite]).PadRight(24, '\0')));
+                binDir.Write(Encoding.Default.GetBytes(Path.GetFileNameWithoutExtension(filesText[fileWrite]).PadRight(24, '\0')), 0, 24);
             }
 
             // The .gv suffix keeps the source archives from being overwritten.

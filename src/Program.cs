@@ -93,9 +93,6 @@ namespace Bully
                         txtIni.Add(binImg.ReadInt32());
                     }
 
-                    Encoding encoUTF8 = Encoding.UTF8;
-                    Encoding encoASCii = Encoding.Default;
-
                     for (int a = 0; a < txtID.Count; a++)
                     {
                         byte c = 0;
@@ -107,7 +104,7 @@ namespace Bully
 
                         // The byte count runs from the text start through the terminator and one
                         // byte past it. TrimEnd below strips the resulting trailing nulls.
-                        byte[] convString = Encoding.Convert(encoUTF8, encoASCii, txtHeaderByte, txtIni[a] + 1, v - txtIni[a] + 1);
+                        byte[] convString = Encoding.Convert(Encoding.UTF8, Encoding.Default, txtHeaderByte, txtIni[a] + 1, v - txtIni[a] + 1);
 
                         // IDs are written zero-padded to 10 digits, and line breaks are escaped as
                         // {\n} so that each entry stays on one line.
@@ -161,12 +158,6 @@ namespace Bully
             // names, truncated or padded to 24 bytes.
             Array.Sort(filesText);
 
-            // The variable names are swapped relative to their encodings: this converts Default
-            // bytes into UTF-8. The UTF-8 bytes are then carried through a Default string.
-            // Round-tripping depends on Default mapping each byte back to itself.
-            Encoding encoUTF8 = Encoding.Default;
-            Encoding encoASCii = Encoding.UTF8;
-
             int dirOffset = 0;
             int dirPrevOffset = 0;
 
@@ -197,7 +188,9 @@ namespace Bully
                     txtLoc.Add(int.Parse(txtSplit[0]));
 
                     byte[] txtGetBytes = Encoding.Default.GetBytes(txtSplit[1].Replace("{\\n}", "\n"));
-                    byte[] txtConvert = Encoding.Convert(encoUTF8, encoASCii, txtGetBytes);
+                    // Default bytes are converted into UTF-8, then carried through a Default string.
+                    // Round-tripping depends on Default mapping each byte back to itself.
+                    byte[] txtConvert = Encoding.Convert(Encoding.Default, Encoding.UTF8, txtGetBytes);
 
                     txtHeader.Append("ÿÿ");
                     txtHeader.Append(Encoding.Default.GetString(txtConvert));

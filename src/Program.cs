@@ -100,15 +100,15 @@ namespace Bully
                         // stores each entry's start plus one, and every entry begins with two "ÿÿ"
                         // bytes. For example, an entry at 0 is stored as 1, so its text is read
                         // from byte 2.
-                        int v = Array.IndexOf(txtHeaderByte, c, txtIni[a] + 1);
+                        int txtFim = Array.IndexOf(txtHeaderByte, c, txtIni[a] + 1);
 
                         // The byte count runs from the text start through the terminator and one
                         // byte past it. TrimEnd below strips the resulting trailing nulls.
-                        byte[] convString = Encoding.Convert(Encoding.UTF8, Encoding.Default, txtHeaderByte, txtIni[a] + 1, v - txtIni[a] + 1);
+                        byte[] convString = Encoding.Convert(Encoding.UTF8, Encoding.Default, txtHeaderByte, txtIni[a] + 1, txtFim - txtIni[a] + 1);
 
                         // IDs are written zero-padded to 10 digits, and line breaks are escaped as
                         // {\n} so that each entry stays on one line.
-                        txtHeader.AppendLine(txtID[a].ToString("D10") + "=" + Encoding.Default.GetString(convString).TrimEnd(new char[] { '\0' }).Replace("\n", "{\\n}"));
+                        txtHeader.AppendLine(txtID[a].ToString("D10") + "=" + Encoding.Default.GetString(convString).TrimEnd('\0').Replace("\n", "{\\n}"));
                     }
 
                     string txtFile = filePath + @"\" + fileName + @"\" + idarq[idOffset] + ".txt";

@@ -11,10 +11,9 @@ namespace Bully
         {
             if (args.Length > 0)
             {
-                FileInfo fileInfo;
                 foreach (string fileItem in args)
                 {
-                    fileInfo = new FileInfo(fileItem);
+                    FileInfo fileInfo = new FileInfo(fileItem);
                     // A folder has no extension, so it is treated as edited text to compile.
                     if (fileInfo.Extension == "")
                     {

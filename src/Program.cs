@@ -164,7 +164,7 @@ namespace Bully
             {
                 dirPrevOffset = (int)memImg.Length;
 
-                binImg.Write(2882343476); //00-03 0xABCD1234
+                binImg.Write(0xABCD1234); //00-03
                 binImg.Write(1); //04-07
                 binImg.Write(0); //08-0B
 
@@ -213,7 +213,7 @@ namespace Bully
                 binImg.Write(txtLines.Length); //14-17 SpeakCount
                 binImg.Write(2); //18-1B
                 binImg.Write(0); //1C-1F Zero 
-                binImg.Write(17474); //20-23 0x4442
+                binImg.Write(0x4442); //20-23
                 binImg.Write(0); //24-27 Zero
                 binImg.Write(Encoding.Default.GetBytes(txtHeader.ToString())); //28-...
 
